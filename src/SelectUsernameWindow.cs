@@ -1,0 +1,44 @@
+using System;
+using System.Windows.Forms;
+
+namespace WindowsFormsApplication1
+{
+    public partial class SelectUsernameWindow : Form
+    {
+        /// <summary>
+        /// Lets the user pick one of the offered user names; the caller reads it back with
+        /// GetComboBoxValue after an OK result.
+        /// </summary>
+        public SelectUsernameWindow()
+        {
+            InitializeComponent();
+        }
+
+        public string GetComboBoxValue()
+        {
+            // SelectedItem must be set, which holds once SetComboBoxValues has run with at least
+            // one value.
+            return SelectUsernameComboBox.SelectedItem.ToString();
+        }
+
+        public void SetComboBoxValues(string[] values)
+        {
+            // Keeps only the text after the last backslash, so "a\b\c" shows as "c"; a value with
+            // no backslash is kept whole, since LastIndexOf gives -1.
+            for (int i = 0; i < values.Length; i++)
+                SelectUsernameComboBox.Items.Add(values[i].Substring(values[i].LastIndexOf("\\") + 1));
+            // Selects the first entry, so values must not be empty or this throws.
+            SelectUsernameComboBox.SelectedIndex = 0;
+        }
+
+        private void button1_Click(object sender, EventArgs e)
+        {
+            DialogResult = DialogResult.OK;
+        }
+
+        private void button2_Click(object sender, EventArgs e)
+        {
+            DialogResult = DialogResult.Cancel;
+        }
+    }
+}
