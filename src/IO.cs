@@ -61,8 +61,7 @@ namespace WindowsFormsApplication1
                 {
                     // With exactly one folder, its last path segment is used. With none, the name
                     // stays null and is concatenated as an empty string.
-                    dataDirectoryName =
-                        subDirectories[0].Substring(subDirectories[0].LastIndexOf(@"\") + 1);
+                    dataDirectoryName = Path.GetFileName(subDirectories[0]);
                 }
 
                 pluginDataDirectory = lotroDirectory +
@@ -94,21 +93,21 @@ namespace WindowsFormsApplication1
             // The game may replace these files instead of editing them, so Created is handled as
             // well as Changed.
             playerWatcher = new FileSystemWatcher();
-            playerWatcher.Path = pluginDataDirectory;
+            playerWatcher.Path = pluginDataDirectory.Replace('\\', Path.DirectorySeparatorChar);
             playerWatcher.Filter = "CombatAnalysisPlayerDetails.plugindata";
             playerWatcher.Changed += new FileSystemEventHandler(PlayerChanged);
             playerWatcher.Created += new FileSystemEventHandler(PlayerChanged);
             playerWatcher.EnableRaisingEvents = true;
 
             combatWatcher = new FileSystemWatcher();
-            combatWatcher.Path = pluginDataDirectory;
+            combatWatcher.Path = pluginDataDirectory.Replace('\\', Path.DirectorySeparatorChar);
             combatWatcher.Filter = "CombatAnalysisCombatState.plugindata";
             combatWatcher.Changed += new FileSystemEventHandler(CombatStateChanged);
             combatWatcher.Created += new FileSystemEventHandler(CombatStateChanged);
             combatWatcher.EnableRaisingEvents = true;
 
             settingsWatcher = new FileSystemWatcher();
-            settingsWatcher.Path = pluginDataDirectory;
+            settingsWatcher.Path = pluginDataDirectory.Replace('\\', Path.DirectorySeparatorChar);
             settingsWatcher.Filter = "CombatAnalysisSettings.plugindata";
             settingsWatcher.Changed += new FileSystemEventHandler(SettingsChanged);
             settingsWatcher.Created += new FileSystemEventHandler(SettingsChanged);
@@ -117,7 +116,7 @@ namespace WindowsFormsApplication1
             // Only new logs are watched. The logs that already exist are scanned just below, so
             // the newest one is chosen before any new file arrives.
             logWatcher = new FileSystemWatcher();
-            logWatcher.Path = lotroDirectory;
+            logWatcher.Path = lotroDirectory.Replace('\\', Path.DirectorySeparatorChar);
             logWatcher.Filter = "*.txt";
             logWatcher.Created += new FileSystemEventHandler(FileCreated);
             logWatcher.EnableRaisingEvents = true;
@@ -126,7 +125,7 @@ namespace WindowsFormsApplication1
 
             foreach (string file in files)
             {
-                CheckNewFile(file.Substring(file.LastIndexOf(@"\") + 1));
+                CheckNewFile(Path.GetFileName(file));
             }
         }
 
@@ -168,7 +167,7 @@ namespace WindowsFormsApplication1
             CombatAnalysis.instance.UpdateListBox();
             CombatAnalysis.LoadIni();
 
-            Networking.Send(NetworkMessages.Type.TPLAYER,
+            Networking.Send(NetworkMessages.Type.PlayerName,
                 (NetworkMessages.NetworkMessage)new NetworkMessages.StringIdMessage(playerName, (byte)playerClass));
         }
 
@@ -321,7 +320,7 @@ namespace WindowsFormsApplication1
             {
                 Players.player.inCombat = true;
 
-                Networking.Send(NetworkMessages.Type.IN_COMBAT,
+                Networking.Send(NetworkMessages.Type.EnterCombat,
                     new NetworkMessages.PlayerIdMessage());
 
                 CombatAnalysis.PlayerEnteredCombat();
@@ -330,7 +329,7 @@ namespace WindowsFormsApplication1
             {
                 Players.player.inCombat = false;
 
-                Networking.Send(NetworkMessages.Type.OUT_OF_COMBAT,
+                Networking.Send(NetworkMessages.Type.ExitCombat,
                     new NetworkMessages.PlayerIdMessage());
 
                 CombatAnalysis.PlayerExitedCombat();
@@ -515,7 +514,7 @@ namespace WindowsFormsApplication1
 
                 foreach (string file in files)
                 {
-                    CheckNewFile(file.Substring(file.LastIndexOf(@"\") + 1));
+                    CheckNewFile(Path.GetFileName(file));
                 }
 
                 if (fileName != null)

@@ -483,7 +483,7 @@ namespace WindowsFormsApplication1
         public class RestoreMessage : StdIncomingMessage
         {
             public RestoreMessage(string restoreName, string petName, string skillName, int value, Data.CriticalType crit, bool incoming)
-                : base(Sockets.instance.ObtainRestoreId(restoreName), petName, skillName, value, ToBitMask(Data.AvoidanceType.Hit, crit), incoming)
+                : base(Sockets.instance.ObtainRestoreId(restoreName), petName, skillName, value, ToBitMask(Data.AvoidanceType.None, crit), incoming)
             {
             }
         }

@@ -188,7 +188,7 @@ namespace WindowsFormsApplication1
 							{
 								lock (CombatAnalysis.dataLock)
 									DmgToMob(attacker, target, Data.DmgType.Other, avoid, Data.CriticalType.None, 0, skillName, null);
-								Networking.Send(NetworkMessages.Type.DMG, new NetworkMessages.DmgMessage(target, null, Data.DmgType.Other, 
+								Networking.Send(NetworkMessages.Type.Dmg, new NetworkMessages.DmgMessage(target, null, Data.DmgType.Other, 
 									skillName, 0, avoid, Data.CriticalType.None));
 							}
 							else if (target.Equals(Players.player.name))
@@ -196,14 +196,14 @@ namespace WindowsFormsApplication1
 								Data.DmgSource dmgSource = Data.StringToDmgSource(skillName);
 								lock (CombatAnalysis.dataLock)
 									TakenFromMob(target, attacker, avoid, Data.CriticalType.None, 0, Data.DmgType.Other, dmgSource, skillName);
-								Networking.Send(NetworkMessages.Type.TAKEN, new NetworkMessages.TakenMessage(attacker, Data.DmgType.Other, 
+								Networking.Send(NetworkMessages.Type.Taken, new NetworkMessages.TakenMessage(attacker, Data.DmgType.Other, 
 									dmgSource, 0, avoid, Data.CriticalType.None));
 							}
 							else if (Players.player.petNamesToIds.ContainsKey(attacker))
 							{
 								lock (CombatAnalysis.dataLock)
 									DmgToMob(Players.player.name, target, Data.DmgType.Other, avoid, Data.CriticalType.None, 0, skillName, attacker);
-								Networking.Send(NetworkMessages.Type.DMG, new NetworkMessages.DmgMessage(target, attacker, Data.DmgType.Other,
+								Networking.Send(NetworkMessages.Type.Dmg, new NetworkMessages.DmgMessage(target, attacker, Data.DmgType.Other,
 									skillName, 0, avoid, Data.CriticalType.None));
 							}
 						}
@@ -272,7 +272,7 @@ namespace WindowsFormsApplication1
 										String dispelled = match.Groups["name"].Value.Trim();
 										lock (CombatAnalysis.dataLock)
 											DispellToMob(Players.player.name, dispelled);
-										Networking.Send(NetworkMessages.Type.DISPELL, new NetworkMessages.DispellMessage(dispelled));
+										Networking.Send(NetworkMessages.Type.Dispell, new NetworkMessages.DispellMessage(dispelled));
 									}
 									else
 									{
@@ -285,7 +285,7 @@ namespace WindowsFormsApplication1
 											{
 												lock (CombatAnalysis.dataLock)
 													InterruptToMob(Players.player.name, target);
-												Networking.Send(NetworkMessages.Type.INTERRUPT, new NetworkMessages.DispellMessage(target));
+												Networking.Send(NetworkMessages.Type.Interrupt, new NetworkMessages.DispellMessage(target));
 											}
 										}
 										else
@@ -355,7 +355,7 @@ namespace WindowsFormsApplication1
 				// Checked again outside the lock, because the encounter may have started just
 				// above.
 				if (Data.encounter.current)
-					Networking.Send(NetworkMessages.Type.DMG, new NetworkMessages.DmgMessage(damaged, null, dmgType, skillName, amount, partialAvoidance, critical));
+					Networking.Send(NetworkMessages.Type.Dmg, new NetworkMessages.DmgMessage(damaged, null, dmgType, skillName, amount, partialAvoidance, critical));
 			}
 			else if (damaged.Equals(Players.player.name))
 			{
@@ -366,7 +366,7 @@ namespace WindowsFormsApplication1
 					Data.NewTaken(damager, amount);
 				}
 				if (Data.encounter.current)
-					Networking.Send(NetworkMessages.Type.TAKEN, new NetworkMessages.TakenMessage(damager, dmgType, dmgSource, amount, partialAvoidance, critical));
+					Networking.Send(NetworkMessages.Type.Taken, new NetworkMessages.TakenMessage(damager, dmgType, dmgSource, amount, partialAvoidance, critical));
 			}
 			else
 			{
@@ -410,7 +410,7 @@ namespace WindowsFormsApplication1
 						// The candidate pet is registered and announced to the group even when
 						// validPet stays false, i.e. when the mob was only the damager.
 						byte id = Players.instance.AddUserPet(petName, true);
-						Networking.Send(NetworkMessages.Type.PET, new NetworkMessages.StringIdMessage(petName, id));
+						Networking.Send(NetworkMessages.Type.PetName, new NetworkMessages.StringIdMessage(petName, id));
 					}
 				}
 
@@ -436,7 +436,7 @@ namespace WindowsFormsApplication1
 						DmgToMob(Players.player.name, damaged, dmgType, partialAvoidance, critical, amount, skillName, petName);
 					}
 					if (Data.encounter.current)
-						Networking.Send(NetworkMessages.Type.DMG, new NetworkMessages.DmgMessage(damaged, petName, dmgType, skillName, amount, partialAvoidance, critical));
+						Networking.Send(NetworkMessages.Type.Dmg, new NetworkMessages.DmgMessage(damaged, petName, dmgType, skillName, amount, partialAvoidance, critical));
 				}
 			}
 		}
@@ -491,11 +491,11 @@ namespace WindowsFormsApplication1
 					if (Data.encounter.current)
 					{
 						if (isSelfBuff)
-							Networking.Send(NetworkMessages.Type.RESTORE, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
+							Networking.Send(NetworkMessages.Type.Heal, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
 						else if (isUnknownBuff)
-							Networking.Send(NetworkMessages.Type.RESTORE, new NetworkMessages.RestoreMessage(buffer, null, skillName, amount, critical, true));
+							Networking.Send(NetworkMessages.Type.Heal, new NetworkMessages.RestoreMessage(buffer, null, skillName, amount, critical, true));
 						else if (isPetBuff)
-							Networking.Send(NetworkMessages.Type.RESTORE, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
+							Networking.Send(NetworkMessages.Type.Heal, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
 					}
 				}
 				else if (combatType == Data.CombatType.Power)
@@ -530,11 +530,11 @@ namespace WindowsFormsApplication1
 					if (Data.encounter.current)
 					{
 						if (isSelfBuff)
-							Networking.Send(NetworkMessages.Type.POWER, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
+							Networking.Send(NetworkMessages.Type.Power, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
 						else if (isUnknownBuff)
-							Networking.Send(NetworkMessages.Type.POWER, new NetworkMessages.RestoreMessage(buffer, null, skillName, amount, critical, true));
+							Networking.Send(NetworkMessages.Type.Power, new NetworkMessages.RestoreMessage(buffer, null, skillName, amount, critical, true));
 						else if (isPetBuff)
-							Networking.Send(NetworkMessages.Type.POWER, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
+							Networking.Send(NetworkMessages.Type.Power, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
 					}
 				}
 				return;
@@ -546,21 +546,21 @@ namespace WindowsFormsApplication1
 					lock (CombatAnalysis.dataLock)
 						HealToPlayer(buffer, buffed, critical, amount, skillName, null);
 					if (Data.encounter.current)
-						Networking.Send(NetworkMessages.Type.RESTORE, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
+						Networking.Send(NetworkMessages.Type.Heal, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
 				}
 				else if (combatType == Data.CombatType.Power)
 				{
 					lock (CombatAnalysis.dataLock)
 						PowerToPlayer(buffer, buffed, critical, amount, skillName, null);
 					if (Data.encounter.current)
-						Networking.Send(NetworkMessages.Type.POWER, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
+						Networking.Send(NetworkMessages.Type.Power, new NetworkMessages.RestoreMessage(buffed, null, skillName, amount, critical, false));
 				}
 				return;
 			}
 			else if (buffer.Equals(buffed) && !Players.player.petNamesToIds.ContainsKey(buffed))
 			{
 				byte id = Players.instance.AddUserPet(buffed, true);
-				Networking.Send(NetworkMessages.Type.PET, new NetworkMessages.StringIdMessage(buffed, id));
+				Networking.Send(NetworkMessages.Type.PetName, new NetworkMessages.StringIdMessage(buffed, id));
 			}
 
 			if (Players.player.petNamesToIds.ContainsKey(buffed))
@@ -595,9 +595,9 @@ namespace WindowsFormsApplication1
 					if (Data.encounter.current)
 					{
 						if (isPetBuff)
-							Networking.Send(NetworkMessages.Type.RESTORE, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
+							Networking.Send(NetworkMessages.Type.Heal, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
 						else if (isUnknownBuff)
-							Networking.Send(NetworkMessages.Type.RESTORE, new NetworkMessages.RestoreMessage(buffer, buffed, skillName, amount, critical, true));
+							Networking.Send(NetworkMessages.Type.Heal, new NetworkMessages.RestoreMessage(buffer, buffed, skillName, amount, critical, true));
 					}
 				}
 				else if (combatType == Data.CombatType.Power)
@@ -627,9 +627,9 @@ namespace WindowsFormsApplication1
 					if (Data.encounter.current)
 					{
 						if (isPetBuff)
-							Networking.Send(NetworkMessages.Type.POWER, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
+							Networking.Send(NetworkMessages.Type.Power, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
 						else if (isUnknownBuff)
-							Networking.Send(NetworkMessages.Type.POWER, new NetworkMessages.RestoreMessage(buffer, buffed, skillName, amount, critical, true));
+							Networking.Send(NetworkMessages.Type.Power, new NetworkMessages.RestoreMessage(buffer, buffed, skillName, amount, critical, true));
 					}
 				}
 			}
@@ -640,14 +640,14 @@ namespace WindowsFormsApplication1
 					lock (CombatAnalysis.dataLock)
 						HealToPlayer(Players.player.name, buffed, critical, amount, skillName, buffer);
 					if (Data.encounter.current)
-						Networking.Send(NetworkMessages.Type.RESTORE, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
+						Networking.Send(NetworkMessages.Type.Heal, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
 				}
 				else if (combatType == Data.CombatType.Power)
 				{
 					lock (CombatAnalysis.dataLock)
 						PowerToPlayer(Players.player.name, buffed, critical, amount, skillName, buffer);
 					if (Data.encounter.current)
-						Networking.Send(NetworkMessages.Type.POWER, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
+						Networking.Send(NetworkMessages.Type.Power, new NetworkMessages.RestoreMessage(buffed, buffer, skillName, amount, critical, false));
 				}
 			}
 		}

@@ -23,10 +23,9 @@ namespace WindowsFormsApplication1
 
         public void SetComboBoxValues(string[] values)
         {
-            // Keeps only the text after the last backslash, so "a\b\c" shows as "c"; a value with
-            // no backslash is kept whole, since LastIndexOf gives -1.
+            // Keeps only the folder's own name, not the path before it.
             for (int i = 0; i < values.Length; i++)
-                SelectUsernameComboBox.Items.Add(values[i].Substring(values[i].LastIndexOf("\\") + 1));
+                SelectUsernameComboBox.Items.Add(System.IO.Path.GetFileName(values[i]));
             // Selects the first entry, so values must not be empty or this throws.
             SelectUsernameComboBox.SelectedIndex = 0;
         }

@@ -504,7 +504,7 @@ namespace WindowsFormsApplication1 {
             // missing there throws KeyNotFoundException.
             Players.instance.SetUserPets(newPets, false);
             for (int i = 0; i < newPets.Count; i++) {
-                Networking.Send(NetworkMessages.Type.petUpdate, 
+                Networking.Send(NetworkMessages.Type.PetName, 
                     new NetworkMessages.StringIdMessage(newPets[i], Players.player.petNamesToIds[newPets[i]]));
             }
 

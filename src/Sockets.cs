@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 
-using NetworkMessages;
 
 namespace WindowsFormsApplication1
 {
@@ -95,9 +94,9 @@ namespace WindowsFormsApplication1
                 // The send runs after the lock is released, so connectionLock is not held during
                 // network I/O.
                 if (restores)
-                    Networking.Send(NetworkMessages.Type.restoreIdSocket, new StringIdSocketMessage(name, newId));
+                    Networking.Send(NetworkMessages.Type.RestoreName, new NetworkMessages.StringIdSocketMessage(name, newId));
                 else
-                    Networking.Send(NetworkMessages.Type.mobIdSocket, new StringIdSocketMessage(name, newId));
+                    Networking.Send(NetworkMessages.Type.MobName, new NetworkMessages.StringIdSocketMessage(name, newId));
                 return newId;
             }
 

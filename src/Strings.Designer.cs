@@ -66,7 +66,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Aura.
+        ///   Looks up a localized string similar to aura.
         /// </summary>
         internal static string Aura {
             get {
@@ -84,7 +84,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Blocked.
+        ///   Looks up a localized string similar to blocked.
         /// </summary>
         internal static string Blocked {
             get {
@@ -111,7 +111,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Critical Hit.
+        ///   Looks up a localized string similar to critical.
         /// </summary>
         internal static string CriticalHit {
             get {
@@ -120,7 +120,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Devastate.
+        ///   Looks up a localized string similar to devastating.
         /// </summary>
         internal static string Devastate {
             get {
@@ -129,7 +129,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Distributed.
+        ///   Looks up a localized string similar to distributed.
         /// </summary>
         internal static string Distributed {
             get {
@@ -138,7 +138,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Evaded.
+        ///   Looks up a localized string similar to evaded.
         /// </summary>
         internal static string Evaded {
             get {
@@ -201,7 +201,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Melee.
+        ///   Looks up a localized string similar to melee.
         /// </summary>
         internal static string Melee {
             get {
@@ -228,7 +228,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Parried.
+        ///   Looks up a localized string similar to parried.
         /// </summary>
         internal static string Parried {
             get {
@@ -237,7 +237,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Partially Blocked.
+        ///   Looks up a localized string similar to partially blocked.
         /// </summary>
         internal static string PartiallyBlocked {
             get {
@@ -246,7 +246,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Partially Evaded.
+        ///   Looks up a localized string similar to partially evaded.
         /// </summary>
         internal static string PartiallyEvaded {
             get {
@@ -255,7 +255,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Partially Parried.
+        ///   Looks up a localized string similar to partially parried.
         /// </summary>
         internal static string PartiallyParried {
             get {
@@ -264,7 +264,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Positional.
+        ///   Looks up a localized string similar to positional.
         /// </summary>
         internal static string Positional {
             get {
@@ -282,7 +282,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Ranged.
+        ///   Looks up a localized string similar to ranged.
         /// </summary>
         internal static string Ranged {
             get {
@@ -291,7 +291,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Reflect.
+        ///   Looks up a localized string similar to reflect.
         /// </summary>
         internal static string Reflect {
             get {
@@ -300,7 +300,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to avoid\s\s(?&lt;combatClass&gt;[a-zA-Z]+)\s*\:\s*(?&lt;attackName&gt;[a-zA-Z0-9 \&apos;-]+?)(?=\.)(?:.*?)(?&lt;percentPower&gt;[0-9]{1,3})\%(?:[^&gt;]*)&gt;(?:[^&gt;]*)&gt;(?:[^&gt;]*)&gt;(?&lt;resist&gt;(?:Evaded|Parried|Blocked|Reflect|Shattered|Dodged|Negated|e&gt;Parried|e&gt;Dodged|Skiffed)).\&lt;\/a\&gt; (?:The D[^ ]+ )?(?&lt;name&gt;.*?)\&apos;s (?:.*?) (?&lt;hitType&gt;barrier|shield|pa [rl][^ ]+).
+        ///   Looks up a localized string similar to ^(?:(?:[Tt]he )?(?&lt;attacker&gt;.+?) missed trying to use (?&lt;skill&gt;.+?) on (?:the )?(?&lt;target&gt;.+?)|(?:[Tt]he )?(?&lt;attacker&gt;.+?) tried to use (?&lt;skill&gt;.+?) on (?:the )?(?&lt;target&gt;.+?) but it was (?&lt;avoid&gt;parried|resisted|evaded|blocked)|(?:[Tt]he )?(?&lt;target&gt;.+?) (?&lt;avoid&gt;was immune to) (?:the )?(?&lt;attacker&gt;.+?)&apos;s (?&lt;skill&gt;.+?))\.$.
         /// </summary>
         internal static string RegexAvoid {
             get {
@@ -309,7 +309,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to buff\s\s(?&lt;combatClass&gt;[a-zA-Z]+)\s*\: (?&lt;percentPower&gt;[0-9]{1,3})\% (?&lt;buffs&gt;.*?) (?:is|are|is unable to use their|are unable to use their) (?&lt;resistType&gt;.*?)(?:\s)die change(?:s|d) for (?&lt;number&gt;\-?[0-9]+) segments?(?&lt;wound&gt;, breaking ward over a head wound|, sundering bubbles of avoidance|, releasing fire defense and wards|. showing rhun glow|.\&lt;\/a\&gt; showing rhun.\&lt;\/a\&gt;|)?(?: \()? (?: \&lt;a \/a\&gt;?and (?&lt;buffs2&gt;.*?) changing \&lt;a)? (?:for|by|affects) (?&lt;power&gt;[0-9]+) power(?:.)?
+        ///   Looks up a localized string similar to ^(?:[Tt]he )?(?&lt;buffer&gt;.+?) applied a (?:(?&lt;crit&gt;critical) )?(?:heal|benefit) with (?&lt;skill&gt;.+?) to (?:the )?(?&lt;target&gt;.+?)(?: restoring (?&lt;amount&gt;[\d,]+) points? to (?&lt;combattype&gt;Morale|Power))?\.$.
         /// </summary>
         internal static string RegexBuff {
             get {
@@ -318,7 +318,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to defeat\s\s(?&lt;combatClass&gt;[a-zA-Z]+)\s*\:(?:[^&gt;]*)&gt;(?&lt;name&gt;[^\&lt;]+).(?:[^&gt;]*)&gt;\&apos;s (?:[^ ]+) (?&lt;hitType&gt;[^ ]+)\.(?:[^&gt;]*)&gt;(?:[^ ]+ )?(?&lt;defeated&gt;[A-Za-z]+) the (?:[^&gt;]*)&gt;(?:[^ ]+ )?(?&lt;enemy&gt;[^\&lt;,]+)
+        ///   Looks up a localized string similar to ^(?:[Tt]he )?.+? defeated (?:the )?(?&lt;mob&gt;.+?)\.$.
         /// </summary>
         internal static string RegexDefeat {
             get {
@@ -327,7 +327,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to dispell, (Starting)\s\s(?&lt;combatClass&gt;[a-zA-Z]+)\s*?\: (?&lt;shields&gt;.*) are (?:falling|crumpling|recycled) from (?&lt;name&gt;[^ ]+).
+        ///   Looks up a localized string similar to ^You have dispelled (?&lt;corruption&gt;.+?) from (?:the )?(?&lt;name&gt;.+?)\.$.
         /// </summary>
         internal static string RegexDispell {
             get {
@@ -336,7 +336,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to dmg\s\s(?&lt;combatClass&gt;[a-zA-Z]+)\s*\:(?:[^&gt;]*)&gt;(?&lt;percentPower&gt;[0-9]{1,3})\%(?:[^&gt;]*)&gt;(?:.*?)\&lt;\/a\&gt;\.(?:[^&gt;]*)&gt;(?&lt;name&gt;[^ \&lt;]+)\&lt;\/a\&gt;\&apos;s (?:.*?)(?: in combat with \&lt;a (?:.*?)\/a\&gt;)? (?&lt;power&gt;[A-Za-z ]+)(?: attack)? (?&lt;hitType&gt;[a-zA-Z ]+), (?:.*?)&gt;)? and (?&lt;resist&gt;[^\.]+) it for (?&lt;damageAmount&gt;[0-9]+) (?:.*?)&gt;(?&lt;damageType&gt;.*?)\&lt;\/a\&gt; (?:damage|wounds|temperature damage)(?&lt;additionalEffects&gt;.*)\.
+        ///   Looks up a localized string similar to ^(?:[Tt]he )?(?&lt;damager&gt;.+?) scored a (?:(?&lt;crit&gt;critical|devastating) )?(?:(?&lt;avoid&gt;partially (?:blocked|parried|evaded)) )?hit with (?&lt;skill&gt;.+?) on (?:the )?(?&lt;target&gt;.+?)(?: for (?&lt;amount&gt;[\d,]+) (?&lt;dmgtype&gt;[A-Za-z ]+?) damage to (?&lt;combattype&gt;Morale|Power))?\.$.
         /// </summary>
         internal static string RegexDmg {
             get {
@@ -345,7 +345,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to interrupt\s\s(?&lt;combatClass&gt;[a-zA-Z]+)\s*\:\s*(?&lt;attackName&gt;[a-zA-Z0-9 \&apos;-]+?)(?=\.)(?:.*?)(?&lt;percentPower&gt;[0-9]{1,3})\%(?:[^&gt;]*)&gt;(?:[^&gt;]*)&gt;(?:[^&gt;]*)&gt;(?:.*?) (?&lt;resist&gt;(?:Interrupted|Shatters|slip). (?:The )?(?&lt;name&gt;[^ ]+))(?:.*?)(?:to \&lt;?a?[^ ]+ ?\/?a?\&gt; ?)?(?:round)?(?&lt;durPenalty&gt;-[0-9]+)(?:.)?(?:\s)?(?:(?:stun|slow)?(?&lt;courageLoss&gt;\&lt;a exp=.courage loss of (?:.*?).(?:[0-9]*) points.\&gt;)?.*?(?&lt;effects&gt;[^\.]+)(?:\s)?)*(?:for (?&lt;fromInterrupt&gt;[0-9]+) \&lt;a (?:.*?)\/a\&gt;.)?
+        ///   Looks up a localized string similar to ^(?:[Tt]he )?(?&lt;interrupter&gt;.+?) interrupted (?:the )?(?&lt;target&gt;.+?)\.$.
         /// </summary>
         internal static string RegexInterrupt {
             get {
@@ -354,7 +354,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to reflect\s\s(?&lt;combatClass&gt;[a-zA-Z]+)\s*\:\s*(?&lt;attackName&gt;[a-zA-Z0-9 \&apos;-]+?)(?=\.)(?:.*?)(?&lt;percentPower&gt;[0-9]{1,3})\%(?&lt;resist&gt;(?:[^&gt;]*)&gt;(?:[^&gt;]*)&gt;(?:[^&gt;]*)&gt;\s*(?=[^&gt;]+\&lt;\/a\&gt; of (?&lt;damageType&gt;[a-zA-Z ]+)))(?:[^&gt;]*)&gt;(?&lt;name&gt;[^\&lt;]+?)\&lt;\/a\&gt; for (?&lt;damageAmount&gt;[0-9]+) (?&lt;damageType2&gt;\&apos;\]+?)\../.
+        ///   Looks up a localized string similar to ^(?:[Tt]he )?(?&lt;reflecter&gt;.+?) reflected (?&lt;amount&gt;[\d,]+) points? (?:of (?&lt;dmgtype&gt;[A-Za-z ]+?) damage )?to the Morale of (?:the )?(?&lt;target&gt;.+?)\.$.
         /// </summary>
         internal static string RegexReflect {
             get {
@@ -363,7 +363,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Resisted.
+        ///   Looks up a localized string similar to resisted.
         /// </summary>
         internal static string Resisted {
             get {
@@ -381,7 +381,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Swipe.
+        ///   Looks up a localized string similar to swipe.
         /// </summary>
         internal static string Swipe {
             get {
@@ -390,7 +390,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Tactical.
+        ///   Looks up a localized string similar to tactical.
         /// </summary>
         internal static string Tactical {
             get {
@@ -399,7 +399,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Thrown.
+        ///   Looks up a localized string similar to thrown.
         /// </summary>
         internal static string Thrown {
             get {
@@ -408,7 +408,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unarmed.
+        ///   Looks up a localized string similar to unarmed.
         /// </summary>
         internal static string Unarmed {
             get {
@@ -426,7 +426,7 @@ namespace WindowsFormsApplication1 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to was immune to {0}.
+        ///   Looks up a localized string similar to was immune to.
         /// </summary>
         internal static string WasImmuneTo {
             get {

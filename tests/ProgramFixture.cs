@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WindowsFormsApplication1.Tests
+{
+    /// <summary>
+    /// Lays out a stand-in game folder with stubs/game.sh and starts the program's main window on
+    /// it once for all tests, since the program keeps its state in static fields.
+    /// </summary>
+    public class ProgramFixture
+    {
+        public readonly string Root;
+        public readonly string GameHome;
+        public readonly string Game;
+        public readonly string DataDir;
+        public readonly CombatAnalysis Window;
+
+        public ProgramFixture()
+        {
+            Root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(Root, "stubs", "game.sh")))
+                Root = Path.GetDirectoryName(Root.TrimEnd('/'));
+            GameHome = Path.Combine(Path.GetTempPath(), "ca-tests-" + Guid.NewGuid().ToString("N"));
+            Game = Path.Combine(GameHome, "The Lord of the Rings Online");
+            DataDir = Path.Combine(Game, "PluginData", "account", "AllServers");
+            Stub("setup", "Hero", "Champion");
+            IO.lotroDirectory = GameHome + @"\The Lord of the Rings Online";
+
+            ManualResetEvent loaded = new ManualResetEvent(false);
+            Thread ui = new Thread(() =>
+            {
+                CombatAnalysis window = new CombatAnalysis();
+                window.Load += (s, e) => loaded.Set();
+                Application.Run(window);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            Assert.True(loaded.WaitOne(30000), "the main window did not load");
+            Window = CombatAnalysis.instance;
+        }
+
+        /// <summary>Runs the stand-in game with the given words.</summary>
+        public void Stub(params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("bash",
+                string.Join(" ", new[] { Path.Combine(Root, "stubs", "game.sh") }.Concat(args).Select(a => "'" + a.Replace("'", "'\\''") + "'")));
+            start.UseShellExecute = false;
+            start.EnvironmentVariables["GAME_HOME"] = GameHome;
+            using (Process process = Process.Start(start))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        /// <summary>Runs a call on the window's thread and returns what it gives.</summary>
+        public T Ui<T>(Func<T> call)
+        {
+            return (T)Window.Invoke(call);
+        }
+
+        public string ControlText(string name)
+        {
+            return Ui(() => Window.Controls[name].Text);
+        }
+
+        public string[] ListItems(string name)
+        {
+            return Ui(() => ((ListBox)Window.Controls[name]).Items.Cast<object>().Select(o => o.ToString()).ToArray());
+        }
+
+        public string ReadData(string file)
+        {
+            string path = Path.Combine(DataDir, file + ".plugindata");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        /// <summary>Waits up to ten seconds for the condition.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 10000)
+            {
+                if (condition())
+                    return true;
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        /// <summary>Waits for a condition on the program's data, checked under its data lock.</summary>
+        public static bool WaitForData(Func<bool> condition)
+        {
+            return WaitFor(() => { lock (CombatAnalysis.dataLock) return condition(); });
+        }
+    }
+
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture>
+    {
+    }
+}
