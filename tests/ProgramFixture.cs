@@ -14,7 +14,7 @@ namespace WindowsFormsApplication1.Tests
     /// Lays out a stand-in game folder with stubs/game.sh and starts the program's main window on
     /// it once for all tests, since the program keeps its state in static fields.
     /// </summary>
-    public class ProgramFixture
+    public class ProgramFixture : IDisposable
     {
         public readonly string Root;
         public readonly string GameHome;
@@ -45,6 +45,18 @@ namespace WindowsFormsApplication1.Tests
             ui.Start();
             Assert.True(loaded.WaitOne(30000), "the main window did not load");
             Window = CombatAnalysis.instance;
+        }
+
+        /// <summary>
+        /// Lets the encounter's clearing thread finish and the parse thread leave its loop, then
+        /// closes the window, so that no thread of the program is stopped midway.
+        /// </summary>
+        public void Dispose()
+        {
+            WaitForData(() => !Data.encounter.current);
+            IO.fileName = "";
+            Thread.Sleep(500);
+            Window.Invoke(new Action(Window.Close));
         }
 
         /// <summary>Runs the stand-in game with the given words.</summary>
