@@ -544,7 +544,8 @@ namespace WindowsFormsApplication1
                     // The info file is rewritten while an encounter is current or while any of
                     // these flags is set. The flags are cleared only after the write finishes, so
                     // if the write throws they stay set and the next call tries again.
-                    if (Data.encounter.current || combatStarted || combatEnded || playersUpdated || newData || newFile)
+                    if (Data.encounter.current || combatStarted || combatEnded || playersUpdated || newData || newFile ||
+                        largeHitsUpdated)
                     {
                         fileStream = new FileStream(
                             pluginDataDirectory + @"\CombatAnalysisInfo.plugindata",
@@ -562,6 +563,14 @@ namespace WindowsFormsApplication1
                         fileWriter.WriteLine("\t[\"P\"] = " + Players.instance.Count() + ",");
                         fileWriter.WriteLine("\t[\"L\"] = \"" + (fileName == null ? "No Logs Found" : fileName) + "\",");
                         fileWriter.WriteLine("\t[\"D\"] = " + (newData ? "true" : "false") + ",");
+                        WriteRunningTotalsInfo(fileWriter, "RD", Data.recentIndex, Data.recentDmg);
+                        WriteRunningTotalsInfo(fileWriter, "RT", Data.recentIndex, Data.recentTaken);
+                        WriteRunningTotalsInfo(fileWriter, "RH", Data.recentIndex, Data.recentHeals);
+                        WriteRunningTotalsInfo(fileWriter, "RP", Data.recentIndex, Data.recentPower);
+                        WriteLargeHitInfo(fileWriter, "LD", Data.largeDmgIndex, Data.largeDmg);
+                        WriteLargeHitInfo(fileWriter, "LT", Data.largeTakenIndex, Data.largeTaken);
+                        WriteLargeHitInfo(fileWriter, "LH", Data.largeHealIndex, Data.largeHeal);
+                        WriteLargeHitInfo(fileWriter, "LP", Data.largePowerIndex, Data.largePower);
 
                         WriteSuffix(fileWriter);
 
@@ -572,6 +581,7 @@ namespace WindowsFormsApplication1
                         combatEnded = false;
                         newFile = false;
                         newData = false;
+                        largeHitsUpdated = false;
                     }
 
                     if (playersUpdated)
