@@ -487,7 +487,6 @@ namespace WindowsFormsApplication1 {
 
             // Nothing is committed until every field has passed, so a rejected entry leaves all
             // settings unchanged.
-            CombatAnalysis.combatTabName = CombatTabName.Text.Trim();
             CombatAnalysis.internalPort = Convert.ToInt32(Port.Text.Trim().Replace(",", ""));
             CombatAnalysis.maxPlayers = Convert.ToInt32(MaxPlayers.Text.Trim().Replace(",", ""));
             CombatAnalysis.blockedUsers.Clear();

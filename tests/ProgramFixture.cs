@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -86,7 +87,49 @@ namespace WindowsFormsApplication1.Tests
 
         public string[] ListItems(string name)
         {
-            return Ui(() => ((ListBox)Window.Controls[name]).Items.Cast<object>().Select(o => o.ToString()).ToArray());
+            return Items(Window, name);
+        }
+
+        /// <summary>Waits for an open window of the type and returns the newest.</summary>
+        public T Open<T>() where T : Form
+        {
+            T form = null;
+            Assert.True(WaitFor(() => (form = Ui(() => Application.OpenForms.OfType<T>().LastOrDefault())) != null), typeof(T).Name + " did not open");
+            return form;
+        }
+
+        public bool IsOpen(Form form)
+        {
+            return Ui(() => Application.OpenForms.Cast<Form>().Contains(form));
+        }
+
+        /// <summary>Clicks a button of the window without waiting, since it may open a modal one.</summary>
+        public void Click(Form form, string button)
+        {
+            form.BeginInvoke(new Action(() => ((Button)form.Controls[button]).PerformClick()));
+        }
+
+        public void SetText(Form form, string control, string text)
+        {
+            form.Invoke(new Action(() => form.Controls[control].Text = text));
+        }
+
+        public string[] Items(Form form, string control)
+        {
+            return Ui(() => ((ListControl)form.Controls[control] is ListBox
+                ? ((ListBox)form.Controls[control]).Items.Cast<object>()
+                : ((ComboBox)form.Controls[control]).Items.Cast<object>()).Select(o => o.ToString()).ToArray());
+        }
+
+        /// <summary>Waits for a message box, answers it and returns its message.</summary>
+        public string Answer(DialogResult answer)
+        {
+            Form box = null;
+            Assert.True(WaitFor(() => (box = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm"))) != null), "no message box");
+            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+            box.Invoke(new Action(() => box.DialogResult = answer));
+            Assert.True(WaitFor(() => !IsOpen(box)));
+            return text;
         }
 
         public string ReadData(string file)
