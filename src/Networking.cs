@@ -348,7 +348,7 @@ namespace WindowsFormsApplication1 {
                 lock (CombatAnalysis.dataLock) {
                     foreach (KeyValuePair<byte, Players.Player> p in Players.instance) {
                         Players.Player player = p.Value;
-                        SendTo(NetworkMessages.Type.PlayerName, new NetworkMessages.StringIdMessage(player.name, (byte)player.playerClass), true, player.playerId, socket);
+                        SendTo(NetworkMessages.Type.Connect, new NetworkMessages.StringIdMessage(player.name, (byte)player.playerClass), true, player.playerId, socket);
                         foreach (KeyValuePair<byte, string> kP in player.petIdsToNames) {
                             SendTo(NetworkMessages.Type.PetName, new NetworkMessages.StringIdMessage(kP.Value, kP.Key), true, player.playerId, socket);
                         }
@@ -366,7 +366,7 @@ namespace WindowsFormsApplication1 {
                 foreach (KeyValuePair<byte, string> kP in Sockets.instance.mobIds.idsToNames) {
                     SendTo(NetworkMessages.Type.MobName, new NetworkMessages.StringIdSocketMessage(kP.Value, kP.Key), socket);
                 }
-                Send(NetworkMessages.Type.PlayerName, new NetworkMessages.StringIdMessage(playerName, (byte)playerClass), true, playerId);
+                Send(NetworkMessages.Type.Connect, new NetworkMessages.StringIdMessage(playerName, (byte)playerClass), true, playerId);
             }
             if (data.Count > 0) OnStdReceive(data, socket);
         }
