@@ -295,8 +295,8 @@ namespace WindowsFormsApplication1 {
                 Console.Out.WriteLine("Sending Message (to new connection): " + NetworkMessages.TypeToString(type) + msg.ToString());
             lock (CombatAnalysis.connectionLock) {
                 try {
-                    SendData data = new SendData(socket);
-                    socket.BeginSend(byteData.ToArray(), 0, byteData.Count, SocketFlags.None, data.OnSend, null);
+                    // Sent at once, so that a refusal is on its way before the Close that follows it.
+                    socket.Send(byteData.ToArray());
                 }
                 catch (Exception e) {
                     if (e is SocketException || e is ObjectDisposedException) {

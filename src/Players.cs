@@ -247,6 +247,10 @@ namespace WindowsFormsApplication1 {
             for (byte i = 0; i < ids.Count; ++i) {
                 RemovePlayer(ids[i]);
             }
+            // Only the user is left, so the next session hands out ids from 1 again; ids that a host
+            // gave while this copy was a client must not be queued for reuse.
+            nullIds.Clear();
+            idIndex = 1;
         }
 
         public bool ContainsId(byte playerId) {

@@ -38,13 +38,13 @@ namespace WindowsFormsApplication1.Tests
             Thread ui = new Thread(() =>
             {
                 CombatAnalysis window = new CombatAnalysis();
-                window.Load += (s, e) => loaded.Set();
+                window.Shown += (s, e) => loaded.Set();
                 Application.Run(window);
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
-            Assert.True(loaded.WaitOne(30000), "the main window did not load");
+            Assert.True(loaded.WaitOne(30000), "the main window did not show");
             Window = CombatAnalysis.instance;
         }
 
@@ -77,7 +77,17 @@ namespace WindowsFormsApplication1.Tests
         /// <summary>Runs a call on the window's thread and returns what it gives.</summary>
         public T Ui<T>(Func<T> call)
         {
+            WaitForHandle(Window);
             return (T)Window.Invoke(call);
+        }
+
+        /// <summary>
+        /// Under Mono a window's handle may be made anew while another window closes; calls wait
+        /// until it stands again.
+        /// </summary>
+        public static void WaitForHandle(Form form)
+        {
+            Assert.True(WaitFor(() => form.IsHandleCreated), form.Name + " has no handle");
         }
 
         public string ControlText(string name)
@@ -106,6 +116,7 @@ namespace WindowsFormsApplication1.Tests
         /// <summary>Clicks a button of the window without waiting, since it may open a modal one.</summary>
         public void Click(Form form, string button)
         {
+            WaitForHandle(form);
             form.BeginInvoke(new Action(() => ((Button)form.Controls[button]).PerformClick()));
         }
 
