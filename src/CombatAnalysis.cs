@@ -105,9 +105,7 @@ namespace WindowsFormsApplication1
             IO.Initialize();
             if (IO.fileName != null)
             {
-                Thread thread = new Thread(new ThreadStart(Parser.ParseLog));
-                thread.IsBackground = true;
-                thread.Start();
+                StartThread(Parser.ParseLog);
             }
             LoadIni();
             UpdateListBox();
@@ -308,9 +306,7 @@ namespace WindowsFormsApplication1
                 }
                 Data.encounter.Ended();
                 IO.combatEnded = true;
-                Thread thread = new Thread(new ThreadStart(Data.ClearEncounter));
-                thread.IsBackground = true;
-                thread.Start();
+                StartThread(Data.ClearEncounter);
             }
         }
 

@@ -50,7 +50,7 @@ namespace WindowsFormsApplication1.Tests
             return blocked;
         }
 
-        private void BlockedClosed(Settings settings, NewBlocked blocked)
+        private void BlockedClosed(NewBlocked blocked)
         {
             Assert.True(ProgramFixture.WaitFor(() => !program.IsOpen(blocked)));
             System.Threading.Thread.Sleep(300);
@@ -74,7 +74,7 @@ namespace WindowsFormsApplication1.Tests
             AddPet(settings, "");
             Assert.Equal(1, program.Items(settings, "PetsListBox").Count(p => p == "Warg"));
             Assert.DoesNotContain("", program.Items(settings, "PetsListBox"));
-            BlockedClosed(settings, AddBlocked(settings, "Griefer", "192.0.2.7"));
+            BlockedClosed(AddBlocked(settings, "Griefer", "192.0.2.7"));
             program.Click(settings, "OKButton");
             Assert.True(ProgramFixture.WaitFor(() => !program.IsOpen(settings)));
 
@@ -124,8 +124,8 @@ namespace WindowsFormsApplication1.Tests
             Assert.True(program.IsOpen(blocked));
             program.SetText(blocked, "IPTextBox", "192.0.2.8");
             program.Click(blocked, "OKButton");
-            BlockedClosed(settings, blocked);
-            BlockedClosed(settings, AddBlocked(settings, "Again", "192.0.2.8"));
+            BlockedClosed(blocked);
+            BlockedClosed(AddBlocked(settings, "Again", "192.0.2.8"));
             Assert.Single(program.Items(settings, "BlockedPlayersListBox"));
 
             for (int i = 1; i <= 11; i++)

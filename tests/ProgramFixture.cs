@@ -127,7 +127,7 @@ namespace WindowsFormsApplication1.Tests
 
         public string[] Items(Form form, string control)
         {
-            return Ui(() => ((ListControl)form.Controls[control] is ListBox
+            return Ui(() => (form.Controls[control] is ListBox
                 ? ((ListBox)form.Controls[control]).Items.Cast<object>()
                 : ((ComboBox)form.Controls[control]).Items.Cast<object>()).Select(o => o.ToString()).ToArray());
         }
