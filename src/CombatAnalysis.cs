@@ -187,7 +187,7 @@ namespace WindowsFormsApplication1
             }
             connectionList = connections;
             ConnectionComboBox.Items.Clear();
-            ConnectionComboBox.Items.AddRange(connections.Keys.OrderBy(name => name, StringComparer.Ordinal).ToArray());
+            ConnectionComboBox.Items.AddRange(connections.Keys.OrderBy(name => name).ToArray());
             ConnectionComboBox.SelectedItem = selectedName;
             if (save)
             {
@@ -305,7 +305,6 @@ namespace WindowsFormsApplication1
                     return;
                 }
                 Data.encounter.Ended();
-                IO.combatEnded = true;
                 StartThread(Data.ClearEncounter);
             }
         }

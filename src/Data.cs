@@ -1040,6 +1040,7 @@ namespace WindowsFormsApplication1 {
                     // Renaming to the hardest-hit mob happens before IO.WriteInfo so the written
                     // info uses the final name.
                     Data.encounter.NotCurrent();
+                    IO.combatEnded = true;
                     IO.WriteInfo();
                 }
             } catch (Exception e) {

@@ -352,6 +352,8 @@ namespace WindowsFormsApplication1 {
                         foreach (KeyValuePair<byte, string> kP in player.petIdsToNames) {
                             SendTo(NetworkMessages.Type.PetName, new NetworkMessages.StringIdMessage(kP.Value, kP.Key), true, player.playerId, socket);
                         }
+                        if (player.inCombat)
+                            SendTo(NetworkMessages.Type.EnterCombat, new NetworkMessages.PlayerIdMessage(), true, player.playerId, socket);
                     }
                 }
                 byte playerId;

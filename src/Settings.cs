@@ -349,7 +349,7 @@ namespace WindowsFormsApplication1 {
 
         }
 
-        //Adds the pet to the list, keeping at most 10 entries.
+        //Adds the pet to the list, keeping at most the 5 entries that the character's pet slots hold.
         private void AddPetButton_Click(object sender, EventArgs e) {                     
             NewPet newPet = new NewPet();
             if (newPet.ShowDialog() == DialogResult.OK) {
@@ -362,8 +362,8 @@ namespace WindowsFormsApplication1 {
                 }
                 
                 // Each click adds at most one name, so removing index 0 drops the earliest entry
-                // and keeps the list at 10.
-                if (PetsListBox.Items.Count > 10) {
+                // and keeps the list at 5.
+                if (PetsListBox.Items.Count > 5) {
                     PetsListBox.Items.RemoveAt(0);
                 }                 
             }

@@ -70,10 +70,9 @@ namespace WindowsFormsApplication1.Tests
             program.SetText(settings, "CombatTabName", "raid");
             program.SetText(settings, "Port", "10202");
             program.SetText(settings, "MaxPlayers", "5");
-            AddPet(settings, "Warg");
-            AddPet(settings, "");
-            Assert.Equal(1, program.Items(settings, "PetsListBox").Count(p => p == "Warg"));
-            Assert.DoesNotContain("", program.Items(settings, "PetsListBox"));
+            foreach (string pet in new[] { "Fluffy", "Warg", "Spot", "Pet4", "Pet5", "", "Pet6" })
+                AddPet(settings, pet);
+            Assert.Equal(new[] { "Warg", "Spot", "Pet4", "Pet5", "Pet6" }, program.Items(settings, "PetsListBox"));
             BlockedClosed(AddBlocked(settings, "Griefer", "192.0.2.7"));
             program.Click(settings, "OKButton");
             Assert.True(ProgramFixture.WaitFor(() => !program.IsOpen(settings)));
@@ -82,7 +81,8 @@ namespace WindowsFormsApplication1.Tests
             Assert.Equal(10202, CombatAnalysis.internalPort);
             Assert.Equal(5, CombatAnalysis.maxPlayers);
             Assert.True(CombatAnalysis.Blocked("192.0.2.7"));
-            Assert.True(Players.player.petNamesToIds.ContainsKey("Warg"));
+            Assert.True(Players.player.petNamesToIds.ContainsKey("Warg") && Players.player.petNamesToIds.ContainsKey("Pet6"));
+            Assert.False(Players.player.petNamesToIds.ContainsKey("Fluffy"));
             Assert.True(ProgramFixture.WaitFor(() => IO.fileName == raidLog));
             Assert.Contains("CombatTabName\traid", Ini());
             Assert.Contains("Blocked\tGriefer\t192.0.2.7", Ini());
@@ -96,7 +96,7 @@ namespace WindowsFormsApplication1.Tests
         }
 
         [Fact]
-        public void SettingsRefuseBadFieldsKeepTenPetsAndCancelDropsEdits()
+        public void SettingsRefuseBadFieldsAndCancelDropsEdits()
         {
             string tab = CombatAnalysis.combatTabName;
             int port = CombatAnalysis.internalPort, players = CombatAnalysis.maxPlayers;
@@ -128,11 +128,7 @@ namespace WindowsFormsApplication1.Tests
             BlockedClosed(AddBlocked(settings, "Again", "192.0.2.8"));
             Assert.Single(program.Items(settings, "BlockedPlayersListBox"));
 
-            for (int i = 1; i <= 11; i++)
-                AddPet(settings, "Pet" + i);
-            string[] pets = program.Items(settings, "PetsListBox");
-            Assert.Equal(10, pets.Length);
-            Assert.Equal("Pet11", pets.Last());
+            AddPet(settings, "Pet11");
 
             program.Click(settings, "CancelButton1");
             Assert.True(ProgramFixture.WaitFor(() => !program.IsOpen(settings)));
@@ -146,7 +142,7 @@ namespace WindowsFormsApplication1.Tests
         {
             program.Click(program.Window, "ConnectionsButton");
             ConnectionEditor editor = program.Open<ConnectionEditor>();
-            foreach (string name in new[] { "Zeta", "Alpha", "Mid" })
+            foreach (string name in new[] { "Zeta", "alpha", "Mid" })
             {
                 program.Click(editor, "NewConnectionButton");
                 NewServer server = program.Open<NewServer>();
@@ -154,25 +150,33 @@ namespace WindowsFormsApplication1.Tests
                 program.Click(server, "OKButton");
                 Assert.True(ProgramFixture.WaitFor(() => !program.IsOpen(server)));
                 Assert.True(ProgramFixture.WaitFor(() => program.Ui(() => editor.Controls["SelectConnectionComboBox"].Text) == name));
-                program.SetText(editor, "IPAddressTextBox", name == "Alpha" ? "bad" : "127.0.0.1");
+                program.SetText(editor, "IPAddressTextBox", name == "alpha" ? "bad" : "127.0.0.1");
                 program.SetText(editor, "PortTextBox", name == "Zeta" ? "10303" : "10404");
             }
             program.Click(editor, "DeleteConnectionButton");
-            Assert.True(ProgramFixture.WaitFor(() => program.Items(editor, "SelectConnectionComboBox").SequenceEqual(new[] { "Alpha", "Zeta" })));
+            Assert.True(ProgramFixture.WaitFor(() => program.Items(editor, "SelectConnectionComboBox").SequenceEqual(new[] { "alpha", "Zeta" })));
 
             program.Click(editor, "OKButton");
-            Assert.Equal("Invalid IP Address or Port No entered for \"Alpha\".", program.Answer(DialogResult.OK));
+            Assert.Equal("Invalid IP Address or Port No entered for \"alpha\".", program.Answer(DialogResult.OK));
             Assert.True(program.IsOpen(editor));
-            editor.Invoke(new Action(() => ((ComboBox)editor.Controls["SelectConnectionComboBox"]).SelectedItem = "Alpha"));
+            editor.Invoke(new Action(() => ((ComboBox)editor.Controls["SelectConnectionComboBox"]).SelectedItem = "alpha"));
             program.SetText(editor, "IPAddressTextBox", "127.0.0.2");
             program.Click(editor, "OKButton");
             Assert.True(ProgramFixture.WaitFor(() => !program.IsOpen(editor)));
 
-            Assert.Equal(new[] { "Alpha", "Zeta" }, program.Items(program.Window, "ConnectionComboBox"));
+            Assert.Equal(new[] { "alpha", "Zeta" }, program.Items(program.Window, "ConnectionComboBox"));
             program.Window.Invoke(new Action(() => program.Window.ConnectionComboBox.SelectedItem = "Zeta"));
             Assert.Equal("127.0.0.1", program.ControlText("IPAddressTextBox"));
             Assert.Equal("10303", program.ControlText("PortTextBox"));
-            Assert.Contains("Connection\tAlpha\t127.0.0.2\t10404", Ini());
+            Assert.Contains("Connection\talpha\t127.0.0.2\t10404", Ini());
+
+            program.Click(program.Window, "ConnectionsButton");
+            editor = program.Open<ConnectionEditor>();
+            Assert.Equal("Zeta", program.Ui(() => editor.Controls["SelectConnectionComboBox"].Text));
+            program.Click(editor, "OKButton");
+            Assert.True(ProgramFixture.WaitFor(() => !program.IsOpen(editor)));
+            Assert.Equal("Zeta", program.Ui(() => program.Window.ConnectionComboBox.Text));
+            Assert.Contains("Selected\tZeta", Ini());
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace WindowsFormsApplication1.Tests
             Assert.Equal(index + 1, Data.encounterIndex);
             program.Stub("combat", "false");
             Assert.True(ProgramFixture.WaitFor(() => Summary(index + 1).Contains("\"Cave Troll (")));
+            Assert.True(ProgramFixture.WaitFor(() => program.ReadData("CombatAnalysisInfo").Contains("[\"C\"] = false,")));
             Assert.Contains("\"Cave Troll (", program.ReadData("CombatAnalysisEncounters"));
 
             int total;

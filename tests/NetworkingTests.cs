@@ -161,9 +161,15 @@ namespace WindowsFormsApplication1.Tests
             using (Peer bob = JoinAs("Bob", Players.Class.Minstrel))
             {
                 Assert.True(bob.Receives(NetworkMessages.Type.Connect, (byte)1, (byte)Players.Class.Champion, "Hero"));
+                bob.Send(NetworkMessages.Type.EnterCombat);
+                Assert.True(ProgramFixture.WaitForData(() => Data.encounter.underway));
                 using (Peer cara = JoinAs("Cara", Players.Class.Hunter))
                 {
                     Assert.True(cara.Receives(NetworkMessages.Type.Connect, (byte)2, (byte)Players.Class.Minstrel, "Bob"));
+                    Assert.True(cara.Receives(NetworkMessages.Type.EnterCombat, (byte)2));
+                    Assert.False(IndexOf(cara.Received, Message(NetworkMessages.Type.EnterCombat, (byte)1)) >= 0);
+                    bob.Send(NetworkMessages.Type.ExitCombat);
+                    Assert.True(ProgramFixture.WaitForData(() => !Data.encounter.underway));
                     Assert.True(bob.Receives(NetworkMessages.Type.Connect, (byte)3, (byte)Players.Class.Hunter, "Cara"));
                     bob.Send(NetworkMessages.Type.PetName, (byte)0, "Fang");
                     Assert.True(ProgramFixture.WaitForData(() => Players.instance.ContainsPet("Fang") && Players.instance.GetPlayerName("Fang") == "Bob"));
