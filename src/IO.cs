@@ -92,22 +92,23 @@ namespace WindowsFormsApplication1
 
             // The game may replace these files instead of editing them, so Created is handled as
             // well as Changed.
+            string watchedDirectory = pluginDataDirectory.Replace('\\', Path.DirectorySeparatorChar);
             playerWatcher = new FileSystemWatcher();
-            playerWatcher.Path = pluginDataDirectory.Replace('\\', Path.DirectorySeparatorChar);
+            playerWatcher.Path = watchedDirectory;
             playerWatcher.Filter = "CombatAnalysisPlayerDetails.plugindata";
             playerWatcher.Changed += new FileSystemEventHandler(PlayerChanged);
             playerWatcher.Created += new FileSystemEventHandler(PlayerChanged);
             playerWatcher.EnableRaisingEvents = true;
 
             combatWatcher = new FileSystemWatcher();
-            combatWatcher.Path = pluginDataDirectory.Replace('\\', Path.DirectorySeparatorChar);
+            combatWatcher.Path = watchedDirectory;
             combatWatcher.Filter = "CombatAnalysisCombatState.plugindata";
             combatWatcher.Changed += new FileSystemEventHandler(CombatStateChanged);
             combatWatcher.Created += new FileSystemEventHandler(CombatStateChanged);
             combatWatcher.EnableRaisingEvents = true;
 
             settingsWatcher = new FileSystemWatcher();
-            settingsWatcher.Path = pluginDataDirectory.Replace('\\', Path.DirectorySeparatorChar);
+            settingsWatcher.Path = watchedDirectory;
             settingsWatcher.Filter = "CombatAnalysisSettings.plugindata";
             settingsWatcher.Changed += new FileSystemEventHandler(SettingsChanged);
             settingsWatcher.Created += new FileSystemEventHandler(SettingsChanged);
