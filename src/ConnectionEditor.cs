@@ -199,7 +199,8 @@ namespace WindowsFormsApplication1
         private void button1_Click(object sender, EventArgs e)
         {
             NewServer newerServer = new NewServer();
-            if (newerServer.ShowDialog() == DialogResult.OK)
+            // A name already in the list is not added again.
+            if (newerServer.ShowDialog() == DialogResult.OK && !connections.ContainsKey(newerServer.GetName()))
                 AddConnection(newerServer.GetName());
         }
 

@@ -301,12 +301,11 @@ namespace WindowsFormsApplication1 {
 
             //marks this mob as dead, and should no longer be updated.
             public void NotCurrent() {
-                // A mob that never died is given a duration of 1 second rather than its real time,
-                // so it cannot skew per-second figures.
+                // A mob that never died is given its real time, at least 1 second as in Died.
                 if (alive) {
                     alive = false;
                     // NotCurrent on a mob that died earlier keeps the duration that Died set.
-                    duration = 1;
+                    duration = Math.Max(1, (float)DateTime.Now.Subtract(start).TotalSeconds);
                 }
                 current = false;
                 updated = true;

@@ -39,6 +39,8 @@ namespace WindowsFormsApplication1
 
             try
             {
+                // The folder is missing until the game's plugins first save data.
+                Directory.CreateDirectory(lotroDirectory + @"\PluginData");
                 string[] subDirectories = Directory.GetDirectories(lotroDirectory + @"\PluginData");
                 String dataDirectoryName = null;
 
@@ -66,6 +68,8 @@ namespace WindowsFormsApplication1
 
                 pluginDataDirectory = lotroDirectory +
                                         @"\PluginData\" + dataDirectoryName + @"\AllServers";
+                // Made here too if missing, since it is watched below.
+                Directory.CreateDirectory(pluginDataDirectory);
 
                 Players.Class playerClass;
                 string playerName;
@@ -403,7 +407,10 @@ namespace WindowsFormsApplication1
                     Data.totals = new Data.Encounter(0);
                     Data.totals.name = "Totals (" + Data.totals.startString + ")";
                     Data.encounterNames[0] = Data.totals.name;
-                    Data.totals.duration = Data.encounter.current ? (float)Data.encounter.start.Subtract(DateTime.Now).TotalSeconds : 0;
+                    // Ended adds an underway encounter's whole time to the totals, so the part
+                    // before the reset is taken off here. An encounter that has ended already
+                    // added its time to the old totals.
+                    Data.totals.duration = Data.encounter.underway ? (float)Data.encounter.start.Subtract(DateTime.Now).TotalSeconds : 0;
 
                     Data.totalRestores.Clear();
                     Data.orderedTotalRestores.Clear();
@@ -478,7 +485,7 @@ namespace WindowsFormsApplication1
             }
             catch (Exception e)
             {
-                if (!(e is IndexOutOfRangeException) && !(e is FormatException))
+                if (!(e is IndexOutOfRangeException) && !(e is FormatException) && !(e is ArgumentOutOfRangeException))
                 {
                     throw;
                 }

@@ -91,6 +91,8 @@ namespace WindowsFormsApplication1
                     return "Heal";
                 case Type.Power:
                     return "Power";
+                case Type.Morale:
+                    return "Morale";
                 case Type.Emergency:
                     return "Emergency";
                 case Type.TargetedEmergency:

@@ -45,7 +45,8 @@ namespace WindowsFormsApplication1 {
 
             string extIpAddress = "Unable to Retrieve IP Address";
             try {
-                extIpAddress = Regex.Match(new WebClient().DownloadString("http://checkip.dyndns.org/"), @"[\d\.]+").ToString();
+                using (WebClient webClient = new WebClient())
+                    extIpAddress = Regex.Match(webClient.DownloadString("http://checkip.dyndns.org/"), @"[\d\.]+").ToString();
             }
             catch (Exception) { }
 
@@ -254,7 +255,8 @@ namespace WindowsFormsApplication1 {
             lock (CombatAnalysis.connectionLock) {
                 List<Socket> sent = new List<Socket>();
                 try {
-                    foreach (KeyValuePair<Socket, Sockets.SocketIds> socketInfo in Sockets.instance.socketInfo) {
+                    // A copy, since a socket that fails is removed while the others are still sent to.
+                    foreach (KeyValuePair<Socket, Sockets.SocketIds> socketInfo in Sockets.instance.socketInfo.ToList()) {
                         if (forwarding && socketInfo.Value.playerId == playerId) continue;
                         if (!sent.Contains(socketInfo.Key)) {
                             try {
@@ -342,8 +344,9 @@ namespace WindowsFormsApplication1 {
                     return;
                 }
                 int i = 1;
+                string baseName = playerName;
                 while (Players.instance.ContainsPlayer(playerName)) {
-                    playerName += "-" + i++;
+                    playerName = baseName + "-" + i++;
                 }
                 lock (CombatAnalysis.dataLock) {
                     foreach (KeyValuePair<byte, Players.Player> p in Players.instance) {
@@ -660,13 +663,22 @@ namespace WindowsFormsApplication1 {
                 else throw;
             }
             if (bytesRead > 0) {
+                // Bytes of a message that an earlier read cut short come first.
+                List<byte> received = data.pending.Concat(data.buffer.Take(bytesRead)).ToList();
+                List<byte> bytes = new List<byte>(received);
+                data.pending.Clear();
                 try {
                     lock (CombatAnalysis.connectionLock) {
-                        callback(data.buffer.ToList<byte>().GetRange(0, bytesRead), data.socket);
+                        callback(bytes, data.socket);
                     }
                 }
                 catch (Exception e) {
-                    if (e is IndexOutOfRangeException || e is ArgumentOutOfRangeException || e is KeyNotFoundException || e is FormatException) {
+                    // A message cut short at the end of the read fails to parse with bytes left
+                    // past its type byte; from that type byte on, they wait for the next read.
+                    if (e is ArgumentException) {
+                        data.pending.AddRange(received.Skip(received.Count - bytes.Count - 1));
+                    }
+                    else if (e is IndexOutOfRangeException || e is KeyNotFoundException || e is FormatException) {
                         CloseConnection(data.socket, "Received invalid data from connection.");
                     }
                     else {
@@ -742,6 +754,7 @@ namespace WindowsFormsApplication1 {
         private class ReceiveData {
             public Socket socket;
             public byte[] buffer = new byte[bufferSize];
+            public List<byte> pending = new List<byte>();
             public static int bufferSize = 2048;
             public ReceiveData(Socket s) { socket = s; }
         }

@@ -101,6 +101,7 @@ namespace WindowsFormsApplication1
 				// rate for new log text.
 				Thread.Sleep(100);
 			}
+			sr.Close();
 		}
 
 		public static Regex dmgRegex = null;

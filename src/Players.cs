@@ -126,9 +126,9 @@ namespace WindowsFormsApplication1 {
             idsToPlayers.Remove(id);
             namesToPlayers.Remove(player.name);
             // Only drops pet names that still point at this player, since AddPet lets another
-            // player claim the same pet name first.
+            // player claim the same pet name first, and that player may have dropped it since.
             foreach (KeyValuePair<string, byte> pair in player.petNamesToIds) {
-                if (petsToPlayers[pair.Key] == player) {
+                if (petsToPlayers.ContainsKey(pair.Key) && petsToPlayers[pair.Key] == player) {
                     petsToPlayers.Remove(pair.Key);
                 }
             }
@@ -156,7 +156,11 @@ namespace WindowsFormsApplication1 {
         public void AddPet(byte id, byte petId, string petName) {
             Player player = idsToPlayers[id];
             if (player.petIdsToNames.ContainsKey(petId)) {
-                player.petNamesToIds.Remove(player.petIdsToNames[petId]);
+                string oldName = player.petIdsToNames[petId];
+                player.petNamesToIds.Remove(oldName);
+                if (petsToPlayers.ContainsKey(oldName) && petsToPlayers[oldName] == player) {
+                    petsToPlayers.Remove(oldName);
+                }
             }
             player.petIdsToNames[petId] = petName;
             player.petNamesToIds[petName] = petId;
@@ -189,7 +193,11 @@ namespace WindowsFormsApplication1 {
             // nextId is back to 0.
             user.nextId = (byte)((user.nextId + 1) % 5);
             if (user.petIdsToNames.ContainsKey(petId)) {
-                user.petNamesToIds.Remove(user.petIdsToNames[petId]);
+                string oldName = user.petIdsToNames[petId];
+                user.petNamesToIds.Remove(oldName);
+                if (petsToPlayers.ContainsKey(oldName) && petsToPlayers[oldName] == user) {
+                    petsToPlayers.Remove(oldName);
+                }
             }
             user.petIdsToNames[petId] = petName;
             user.petNamesToIds[petName] = petId;

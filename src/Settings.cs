@@ -351,21 +351,22 @@ namespace WindowsFormsApplication1 {
 
         //Adds the pet to the list, keeping at most the 5 entries that the character's pet slots hold.
         private void AddPetButton_Click(object sender, EventArgs e) {                     
-            NewPet newPet = new NewPet();
-            if (newPet.ShowDialog() == DialogResult.OK) {
-                String enteredName = newPet.GetName();
-                if ("".Equals(enteredName)) {
-                    return;
-                }
-                if (!PetsListBox.Items.Contains(enteredName)) {
-                    PetsListBox.Items.Add(enteredName);
-                }
+            using (NewPet newPet = new NewPet()) {
+                if (newPet.ShowDialog() == DialogResult.OK) {
+                    String enteredName = newPet.GetName();
+                    if ("".Equals(enteredName)) {
+                        return;
+                    }
+                    if (!PetsListBox.Items.Contains(enteredName)) {
+                        PetsListBox.Items.Add(enteredName);
+                    }
                 
-                // Each click adds at most one name, so removing index 0 drops the earliest entry
-                // and keeps the list at 5.
-                if (PetsListBox.Items.Count > 5) {
-                    PetsListBox.Items.RemoveAt(0);
-                }                 
+                    // Each click adds at most one name, so removing index 0 drops the earliest entry
+                    // and keeps the list at 5.
+                    if (PetsListBox.Items.Count > 5) {
+                        PetsListBox.Items.RemoveAt(0);
+                    }                 
+                }
             }
 
             return;
@@ -382,13 +383,14 @@ namespace WindowsFormsApplication1 {
         }
 
         private void AddBlockButton_Click(object sender, EventArgs e) {
-            NewBlocked newBlocked = new NewBlocked();
-            if (newBlocked.ShowDialog() == DialogResult.OK) {
-                CombatAnalysis.BlockedUser nb = new CombatAnalysis.BlockedUser(newBlocked.GetName(), newBlocked.GetIP());
-                // The duplicate check relies on BlockedUser's Equals, so it depends on how that
-                // type defines equality.
-                if (!BlockedPlayersListBox.Items.Contains(nb)) {
-                    BlockedPlayersListBox.Items.Add(nb);
+            using (NewBlocked newBlocked = new NewBlocked()) {
+                if (newBlocked.ShowDialog() == DialogResult.OK) {
+                    CombatAnalysis.BlockedUser nb = new CombatAnalysis.BlockedUser(newBlocked.GetName(), newBlocked.GetIP());
+                    // The duplicate check relies on BlockedUser's Equals, so it depends on how that
+                    // type defines equality.
+                    if (!BlockedPlayersListBox.Items.Contains(nb)) {
+                        BlockedPlayersListBox.Items.Add(nb);
+                    }
                 }
             }
         }
@@ -456,7 +458,7 @@ namespace WindowsFormsApplication1 {
                 // the same FormatException path as unparsable text.
                 maxPlayers = Convert.ToInt32(MaxPlayers.Text.Trim().Replace(",", ""));
                 if (maxPlayers < 2 || maxPlayers > 24) throw new FormatException();
-            } catch (FormatException) {
+            } catch (Exception e) when (e is FormatException || e is OverflowException) {
                 MessageBox.Show(this, 
                     "Invalid Max No Players entered. Must enter a value between 2 and 24.",
                     "Invalid Input",
@@ -477,7 +479,7 @@ namespace WindowsFormsApplication1 {
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) != System.Windows.Forms.DialogResult.Yes) {
                     return false;
                 }
-            } catch (FormatException) {
+            } catch (Exception e) when (e is FormatException || e is OverflowException) {
                 MessageBox.Show(this,
                     "Invalid Port No entered. Must enter a value between 0 and 65,535.",
                     "Invalid Input",

@@ -112,8 +112,9 @@ namespace WindowsFormsApplication1
                 if (idsToNames.ContainsKey(id))
                 {
                     // The id is already bound: its old name loses its reverse entry before the id
-                    // is rebound.
+                    // is rebound, and an old id of the name is released as below.
                     namesToIds.Remove(idsToNames[id]);
+                    if (namesToIds.ContainsKey(name)) idsToNames.Remove(namesToIds[name]);
                     idsToNames[id] = name;
                     namesToIds[name] = id;
                 }

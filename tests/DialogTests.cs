@@ -153,6 +153,13 @@ namespace WindowsFormsApplication1.Tests
                 program.SetText(editor, "IPAddressTextBox", name == "alpha" ? "bad" : "127.0.0.1");
                 program.SetText(editor, "PortTextBox", name == "Zeta" ? "10303" : "10404");
             }
+            // A name that is there already: the click ends without an error and adds nothing.
+            IAsyncResult click = editor.BeginInvoke(new Action(() => ((Button)editor.Controls["NewConnectionButton"]).PerformClick()));
+            NewServer again = program.Open<NewServer>();
+            program.SetText(again, "NameTextBox", "Zeta");
+            program.Click(again, "OKButton");
+            editor.EndInvoke(click);
+            Assert.Equal(new[] { "alpha", "Mid", "Zeta" }, program.Items(editor, "SelectConnectionComboBox"));
             program.Click(editor, "DeleteConnectionButton");
             Assert.True(ProgramFixture.WaitFor(() => program.Items(editor, "SelectConnectionComboBox").SequenceEqual(new[] { "alpha", "Zeta" })));
 

@@ -75,6 +75,17 @@ namespace WindowsFormsApplication1.Tests
                 Assert.Equal(Data.totals.name, Data.encounterNames[0]);
             }
             program.Stub("setup");
+
+            // A reset in the seconds after the fight ended, while the encounter is still current.
+            program.Stub("combat", "true");
+            Assert.True(ProgramFixture.WaitForData(() => Data.encounter.underway));
+            program.Stub("combat", "false");
+            Assert.True(ProgramFixture.WaitForData(() => !Data.encounter.underway && Data.encounter.current));
+            before = Data.totals;
+            program.Stub("reset");
+            Assert.True(ProgramFixture.WaitForData(() => Data.totals != before));
+            Assert.Equal(0, Data.totals.duration);
+            program.Stub("setup");
         }
 
         [Fact]
@@ -97,6 +108,7 @@ namespace WindowsFormsApplication1.Tests
         public void ANewCombatLogIsFollowed()
         {
             string next = "_" + (IO.fileNumber + 1);
+            Assert.False(IO.CheckNewFile(CombatAnalysis.combatTabName + "_1.txt"));
             program.Stub("newlog");
             Assert.True(ProgramFixture.WaitFor(() => IO.fileName.EndsWith(next + ".txt")));
             Assert.True(ProgramFixture.WaitFor(() => program.ControlText("ParseStatusLabel").Contains(next)));

@@ -174,8 +174,16 @@ namespace WindowsFormsApplication1.Tests
                     bob.Send(NetworkMessages.Type.PetName, (byte)0, "Fang");
                     Assert.True(ProgramFixture.WaitForData(() => Players.instance.ContainsPet("Fang") && Players.instance.GetPlayerName("Fang") == "Bob"));
                     Assert.True(cara.Receives(NetworkMessages.Type.PetName, (byte)2, (byte)0, "Fang"));
+                    // The user takes the name Fang and drops it again before Bob leaves.
+                    lock (CombatAnalysis.dataLock)
+                    {
+                        List<string> pets = Players.player.petNamesToIds.Keys.ToList();
+                        Players.instance.SetUserPets(pets.Concat(new[] { "Fang" }).ToList(), false);
+                        Players.instance.SetUserPets(pets, false);
+                    }
                 }
             }
+            Assert.True(ProgramFixture.WaitFor(() => program.ListItems("PlayersListBox").SequenceEqual(new[] { "Hero (Champion)" })), "leave " + Diag());
             Disconnect();
         }
 
@@ -195,7 +203,11 @@ namespace WindowsFormsApplication1.Tests
                 Thread.Sleep(200);
                 bob.Send(NetworkMessages.Type.Dmg, (byte)7, (byte)255, strike, 250, NetworkMessages.ToBitMask(Data.AvoidanceType.None, Data.CriticalType.CriticalHit));
                 bob.Send(NetworkMessages.Type.Dmg, (byte)7, (byte)255, unknown, 30, (byte)0);
-                bob.Send(NetworkMessages.Type.Taken, (byte)7, (byte)255, NetworkMessages.ToBitMask(Data.DmgType.Fire, Data.DmgSource.Melee), 80, (byte)0);
+                // This one reaches the host in two reads.
+                byte[] taken = Message(NetworkMessages.Type.Taken, (byte)7, (byte)255, NetworkMessages.ToBitMask(Data.DmgType.Fire, Data.DmgSource.Melee), 80, (byte)0);
+                bob.Socket.Send(taken.Take(3).ToArray());
+                Thread.Sleep(200);
+                bob.Socket.Send(taken.Skip(3).ToArray());
                 bob.Send(NetworkMessages.Type.Heal, (byte)3, (byte)255, Skills.instance["Healing Word"].skillId, 400, (byte)0, (byte)0);
                 bob.Send(NetworkMessages.Type.Power, (byte)3, (byte)255, Skills.instance["Sign of Power"].skillId, 60, (byte)0, (byte)0);
                 bob.Send(NetworkMessages.Type.Dispell, (byte)7);

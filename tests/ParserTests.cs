@@ -170,6 +170,14 @@ namespace WindowsFormsApplication1.Tests
                 "Hero defeated the Goblin D.");
 
             Assert.True(ProgramFixture.WaitForData(() => Data.mobs.ContainsKey("Goblin D") && !Data.mobs["Goblin D"].alive));
+
+            // A Goblin K that was never hit is defeated, and another is hit before that clearing runs.
+            program.Stub("log",
+                "Hero defeated the Goblin K.",
+                "Hero scored a hit with Sword Strike on the Goblin K for 10 Common damage to Morale.");
+            Assert.True(ProgramFixture.WaitForData(() => Data.mobs.ContainsKey("Goblin K") && !Data.mobs["Goblin K"].current));
+            lock (CombatAnalysis.dataLock)
+                Assert.InRange(Data.mobs["Goblin K"].duration, 2, 4);
         }
 
         [Fact]
