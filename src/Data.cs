@@ -883,7 +883,7 @@ namespace WindowsFormsApplication1 {
                     }
                 } catch (Exception e) {
                     MessageBox.Show("Unexpected error:\n\n" + e.Message + "\n\n" + e.StackTrace, "Application Crashed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    CombatAnalysis.Terminate(2);
+                    CombatAnalysis.Terminate(CombatAnalysis.TerminationCode.AppCrash);
                 }
             }
         }
@@ -1044,7 +1044,7 @@ namespace WindowsFormsApplication1 {
                 }
             } catch (Exception e) {
                 MessageBox.Show("Unexpected error:\n\n" + e.Message + "\n\n" + e.StackTrace, "Application Crashed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                CombatAnalysis.Terminate(2);
+                CombatAnalysis.Terminate(CombatAnalysis.TerminationCode.AppCrash);
             }
         }
 

@@ -449,7 +449,7 @@ namespace WindowsFormsApplication1
                     MessageBoxIcon.Error,
                     MessageBoxDefaultButton.Button1);
 
-                CombatAnalysis.Terminate(2);
+                CombatAnalysis.Terminate(CombatAnalysis.TerminationCode.AppCrash);
             }
         }
 

@@ -31,7 +31,7 @@ namespace WindowsFormsApplication1
             {
                 MessageBox.Show("Unexpected error:\n\n" + e.Message + "\n\n" + e.StackTrace, 
                     "Application Crashed", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
-                CombatAnalysis.Terminate(2);
+                CombatAnalysis.Terminate(CombatAnalysis.TerminationCode.AppCrash);
             }
 #endif
         }
