@@ -35,8 +35,6 @@ namespace WindowsFormsApplication1
 
         public static void Initialize()
         {
-            StreamReader playerFile = null;
-
             try
             {
                 // The folder is missing until the game's plugins first save data.
@@ -84,8 +82,6 @@ namespace WindowsFormsApplication1
                 // still stops start-up.
                 if (e is IOException || e is IndexOutOfRangeException || e is NullReferenceException)
                 {
-                    if (playerFile != null) { playerFile.Close(); }
-
                     Players.instance.AddPlayer("Unknown", Players.Class.Unknown);
                 }
                 else
@@ -173,7 +169,7 @@ namespace WindowsFormsApplication1
             CombatAnalysis.LoadIni();
 
             Networking.Send(NetworkMessages.Type.PlayerName,
-                (NetworkMessages.NetworkMessage)new NetworkMessages.StringIdMessage(playerName, (byte)playerClass));
+                new NetworkMessages.StringIdMessage(playerName, (byte)playerClass));
         }
 
         private static void GetPlayerDetails(out string playerName, out Players.Class playerClass)

@@ -24,7 +24,7 @@ namespace WindowsFormsApplication1 {
             IPHostEntry ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
             IPAddress[] ipAddresses = ipHostInfo.AddressList;
             IPAddress ipAddress = null;
-            for (int i = 0; i < ipAddresses.Count<IPAddress>(); i++) {
+            for (int i = 0; i < ipAddresses.Length; i++) {
                 if (ipAddresses[i].AddressFamily == AddressFamily.InterNetwork) {
                     ipAddress = ipAddresses[i];
                     break;

@@ -496,7 +496,6 @@ namespace WindowsFormsApplication1 {
                 CombatAnalysis.blockedUsers.Add((CombatAnalysis.BlockedUser)BlockedPlayersListBox.Items[i]);
             }
             IO.UpdateCombatTabName(CombatTabName.Text.Trim());
-            var oldPets = Players.player.petNamesToIds.Keys.ToList<String>();
             var newPets = new List<String>();
             for (int i = 0; i < PetsListBox.Items.Count; i++) {
                 newPets.Add(PetsListBox.Items[i].ToString());

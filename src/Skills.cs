@@ -241,7 +241,7 @@ namespace WindowsFormsApplication1 {
                         skill.bonusType = StringToBonusType(splits[4]);
                         // The sixth column is read only when a bonus type is set, so rows without
                         // a bonus may leave it out.
-                        skill.duration = skill.bonusType == BonusType.None ? (int)0 : Convert.ToInt32(splits[5]);
+                        skill.duration = skill.bonusType == BonusType.None ? 0 : Convert.ToInt32(splits[5]);
                         instance.namesToSkills.Add(skill.skillName, skill);
                         instance.idsToSkills.Add(skill.skillId, skill);
                     }
