@@ -198,10 +198,10 @@ namespace WindowsFormsApplication1
 
         private void button1_Click(object sender, EventArgs e)
         {
-            NewServer newerServer = new NewServer();
+            NewServer newServer = new NewServer();
             // A name already in the list is not added again.
-            if (newerServer.ShowDialog() == DialogResult.OK && !connections.ContainsKey(newerServer.GetName()))
-                AddConnection(newerServer.GetName());
+            if (newServer.ShowDialog() == DialogResult.OK && !connections.ContainsKey(newServer.GetName()))
+                AddConnection(newServer.GetName());
         }
 
         private void button2_Click(object sender, EventArgs e)

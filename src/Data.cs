@@ -577,17 +577,17 @@ namespace WindowsFormsApplication1 {
                         typeTaken.Add(type, taken);
                 }
 
-                List<DmgInfo> restor = new List<DmgInfo>();
+                List<DmgInfo> dmg = new List<DmgInfo>();
 
-                restor.Add(totalTaken);
+                dmg.Add(totalTaken);
 
                 //Updates the sources in the source tree
                 if (sourceTaken.ContainsKey(source))
-                    restor.Add(sourceTaken[source]);
+                    dmg.Add(sourceTaken[source]);
                 else {
                     DmgInfo value = new DmgInfo(++skillIndex);
                     sourceTaken.Add(source, value);
-                    restor.Add(value);
+                    dmg.Add(value);
                 }
 
                 //Updates the skills in the skill tree
@@ -599,35 +599,35 @@ namespace WindowsFormsApplication1 {
                     skillTaken = new DmgInfo(++skillIndex);
                     this.skillTaken.Add(skillName, skillTaken);
                 }
-                restor.Add(skillTaken);
+                dmg.Add(skillTaken);
 
                 skillTaken.attacksList.Add(new Attack(now, taken, type, avoid, crit));
 
                 // increments the proper values for the skill
                 switch (avoid) {
                     //normal hits
-                    case AvoidanceType.None: foreach (DmgInfo di in restor) { ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
+                    case AvoidanceType.None: foreach (DmgInfo di in dmg) { ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
                     //partial avoids
-                    case AvoidanceType.PartialBlock: foreach (DmgInfo di in restor) { ++di.pBlocks; ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
-                    case AvoidanceType.PartialParry: foreach (DmgInfo di in restor) { ++di.pParrys; ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
-                    case AvoidanceType.PartialEvade: foreach (DmgInfo di in restor) { ++di.pEvades; ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
+                    case AvoidanceType.PartialBlock: foreach (DmgInfo di in dmg) { ++di.pBlocks; ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
+                    case AvoidanceType.PartialParry: foreach (DmgInfo di in dmg) { ++di.pParrys; ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
+                    case AvoidanceType.PartialEvade: foreach (DmgInfo di in dmg) { ++di.pEvades; ++di.hits; if (taken > 0) ++di.dmgingHits; } break;
                     //major avoids
-                    case AvoidanceType.Block:  foreach (DmgInfo di in restor) { ++di.blocks; } break;
-                    case AvoidanceType.Parry: foreach (DmgInfo di in restor) { ++di.parrys; } break;
-                    case AvoidanceType.Evade: foreach (DmgInfo di in restor) { ++di.evades; } break;
-                    case AvoidanceType.Resist: foreach (DmgInfo di in restor) { ++di.resists; } break;
-                    case AvoidanceType.Miss: foreach (DmgInfo di in restor) { ++di.misses; } break;
-                    case AvoidanceType.Immune: foreach (DmgInfo di in restor) { ++di.immunes; } break;
+                    case AvoidanceType.Block:  foreach (DmgInfo di in dmg) { ++di.blocks; } break;
+                    case AvoidanceType.Parry: foreach (DmgInfo di in dmg) { ++di.parrys; } break;
+                    case AvoidanceType.Evade: foreach (DmgInfo di in dmg) { ++di.evades; } break;
+                    case AvoidanceType.Resist: foreach (DmgInfo di in dmg) { ++di.resists; } break;
+                    case AvoidanceType.Miss: foreach (DmgInfo di in dmg) { ++di.misses; } break;
+                    case AvoidanceType.Immune: foreach (DmgInfo di in dmg) { ++di.immunes; } break;
                 }
 
                 // increments the proper crit/dev counter for the skill
                 switch (crit) {
-                    case CriticalType.CriticalHit: foreach (DmgInfo di in restor) { ++di.crits; } break;
-                    case CriticalType.Devastate: foreach (DmgInfo di in restor) { ++di.devs; } break;
+                    case CriticalType.CriticalHit: foreach (DmgInfo di in dmg) { ++di.crits; } break;
+                    case CriticalType.Devastate: foreach (DmgInfo di in dmg) { ++di.devs; } break;
                 }
 
                 // adds the damage to the skills totals
-                foreach (DmgInfo di in restor) {
+                foreach (DmgInfo di in dmg) {
                     ++di.attacks;
                     di.IncDmg(taken);
                 }

@@ -132,10 +132,10 @@ namespace WindowsFormsApplication1 {
             lock (CombatAnalysis.connectionLock) {
                 try {
                     connected = false;
-                    Connect connnect = new Connect(clientSocket);
-                    clientSocket.BeginConnect(remoteEP, connnect.OnConnect, null);
+                    Connect connect = new Connect(clientSocket);
+                    clientSocket.BeginConnect(remoteEP, connect.OnConnect, null);
                     Thread.Sleep(5000);
-                    connnect.waiting = false;
+                    connect.waiting = false;
                     if (!connected) {
                         clientSocket.Close();
                         throw new SocketException(); //Connection timed out.
