@@ -128,13 +128,18 @@ namespace WindowsFormsApplication1 {
             // Only drops pet names that still point at this player, since AddPet lets another
             // player claim the same pet name first, and that player may have dropped it since.
             foreach (KeyValuePair<string, byte> pair in player.petNamesToIds) {
-                if (petsToPlayers.ContainsKey(pair.Key) && petsToPlayers[pair.Key] == player) {
-                    petsToPlayers.Remove(pair.Key);
-                }
+                ReleasePetName(pair.Key, player);
             }
             // The id is queued so the next AddPlayer call reuses it.
             nullIds.Enqueue(id);
             IO.playersUpdated = true;
+        }
+
+        /// <summary>Drops the pet name's owner entry only while it still points at this player.</summary>
+        private void ReleasePetName(string petName, Player owner) {
+            if (petsToPlayers.ContainsKey(petName) && petsToPlayers[petName] == owner) {
+                petsToPlayers.Remove(petName);
+            }
         }
 
         public void UpdatePlayer(byte id, string name, Class playerClass) {
@@ -158,9 +163,7 @@ namespace WindowsFormsApplication1 {
             if (player.petIdsToNames.ContainsKey(petId)) {
                 string oldName = player.petIdsToNames[petId];
                 player.petNamesToIds.Remove(oldName);
-                if (petsToPlayers.ContainsKey(oldName) && petsToPlayers[oldName] == player) {
-                    petsToPlayers.Remove(oldName);
-                }
+                ReleasePetName(oldName, player);
             }
             player.petIdsToNames[petId] = petName;
             player.petNamesToIds[petName] = petId;
@@ -176,9 +179,7 @@ namespace WindowsFormsApplication1 {
             if (player.petNamesToIds.ContainsKey(petName)) {
                 player.petIdsToNames.Remove(player.petNamesToIds[petName]);
                 player.petNamesToIds.Remove(petName);
-                if (petsToPlayers.ContainsKey(petName) && petsToPlayers[petName] == player) {
-                    petsToPlayers.Remove(petName);
-                }
+                ReleasePetName(petName, player);
             }
         }
 
@@ -195,9 +196,7 @@ namespace WindowsFormsApplication1 {
             if (user.petIdsToNames.ContainsKey(petId)) {
                 string oldName = user.petIdsToNames[petId];
                 user.petNamesToIds.Remove(oldName);
-                if (petsToPlayers.ContainsKey(oldName) && petsToPlayers[oldName] == user) {
-                    petsToPlayers.Remove(oldName);
-                }
+                ReleasePetName(oldName, user);
             }
             user.petIdsToNames[petId] = petName;
             user.petNamesToIds[petName] = petId;
@@ -219,9 +218,7 @@ namespace WindowsFormsApplication1 {
                 string pet = user.petIdsToNames.First().Value;
                 user.petIdsToNames.Remove(user.petNamesToIds[pet]);
                 user.petNamesToIds.Remove(pet);
-                if (petsToPlayers.ContainsKey(pet) && petsToPlayers[pet] == user) {
-                    petsToPlayers.Remove(pet);
-                }
+                ReleasePetName(pet, user);
             }
             for (int i = 0; i < pets.Count; ++i) {
                 AddUserPet(pets[i], false);
